@@ -15,6 +15,11 @@ namespace C1.Xaml.RichTextBox
     {
         private C1RichTextBox _rtb;
 
+        protected C1ApplicationBarToggleButton()
+        {
+            this.Click += ToogleApplicationBarIconButton_Click;
+        }
+
         public virtual void Update()
         {
             if (this.RichTextBox != null)

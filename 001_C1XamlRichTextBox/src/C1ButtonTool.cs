@@ -9,8 +9,14 @@ namespace C1.Xaml.RichTextBox
     /// </summary>
     public abstract class C1ButtonTool : Button
     {
-        private C1RichTextBox _rtb;
+        public static readonly DependencyProperty RichTextBoxProperty = C1RichTextTool.RegisterProperty(typeof(C1ButtonTool));
         protected bool TrimRuns { get; set; }
+
+        protected C1ButtonTool()
+        {
+            this.TrimRuns = true;
+            this.Click += Button_Click;
+        }
 
         protected virtual void OnClick()
         {
@@ -38,15 +44,12 @@ namespace C1.Xaml.RichTextBox
         #region Properties
         public C1RichTextBox RichTextBox
         {
-            get { return _rtb; }
+            get { return (C1RichTextBox)GetValue(RichTextBoxProperty); }
             set
             {
-                // Only stores the reference and subscribes to nothing. Enabled state is refreshed
-                // elsewhere, through IUpdateableTool.
-                if (_rtb != value)
-                {
-                    _rtb = value;
-                }
+                // Only stores the reference and subscribes to nothing here. Enabled state is refreshed
+                // by C1RichTextTool's change callback, through IUpdateableTool.
+                SetValue(RichTextBoxProperty, value);
             }
         }
         #endregion
