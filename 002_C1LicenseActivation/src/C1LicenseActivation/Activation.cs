@@ -1,10 +1,16 @@
 using System;
 
 /// <summary>
-/// TProduct is not used by any member shown.
+/// TProduct is only returned, by Product, so the interface stays covariant.
 /// </summary>
 internal interface ILicenseInfo<out TProduct> where TProduct : ProductInfo, new()
 {
+    TProduct Product { get; }
+    string ProductCode { get; }
+    Phase Status { get; }
+    string StatusMessage { get; }
+    bool IsBlocked { get; }
+    int DaysRemaining();
     string LicenseName { get; }
     string LicenseKey { get; }
     string Edition { get; }

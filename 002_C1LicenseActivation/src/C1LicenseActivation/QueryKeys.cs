@@ -64,7 +64,7 @@ namespace C1LicenseActivation {
 			// Check machine keys
 			string[] machineKeys = null;
 			if (withGCData) {
-				GcDataReader reader = new GcDataReader();
+				Activation reader = new Activation();
 				reader.LoadInstalledKeys();
 				machineKeys = reader.GetKeyNames();
 			}

@@ -14,5 +14,23 @@ namespace C1LicenseActivation.Properties {
         }
         
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(global::VerificationEndpoints.PrimaryUrl)]
+        public string PrimaryUrl {
+            get {
+                return ((string)(this["PrimaryUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(global::VerificationEndpoints.BackupUrl)]
+        public string BackupUrl {
+            get {
+                return ((string)(this["BackupUrl"]));
+            }
+        }
     }
 }
