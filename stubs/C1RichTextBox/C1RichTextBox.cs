@@ -11,8 +11,6 @@ namespace C1.Xaml
 {
     public class PropertyChangedEventArgs<T> : EventArgs
     {
-        public T OldValue { get; set; }
-        public T NewValue { get; set; }
     }
 }
 

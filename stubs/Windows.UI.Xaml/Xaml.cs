@@ -216,7 +216,6 @@ namespace Windows.UI.Text
     public enum FontStyle
     {
         Normal = 0,
-        Oblique = 1,
         Italic = 2,
     }
 }
