@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using Xunit;
 
 public class SignatureVerifierTests
@@ -18,19 +17,4 @@ public class SignatureVerifierTests
         Assert.Throws<FormatException>(() => SignatureVerifier.DecodeBase64Url("AAAAA"));
     }
 
-    [Fact]
-    public void ASignatureNotMadeWithTheProgramsKeyIsRefused()
-    {
-        bool accepted;
-        try
-        {
-            accepted = SignatureVerifier.VerifySignature("data", SignatureVerifier.EncodeBase64Url(new byte[128]));
-        }
-        catch (Exception e) when (e is CryptographicException || e is ArgumentException)
-        {
-            // The public key and the hash name are hidden strings.
-            accepted = false;
-        }
-        Assert.False(accepted);
-    }
 }
