@@ -16,5 +16,4 @@ public class SignatureVerifierTests
         // 4n+1 characters cannot be Base64.
         Assert.Throws<FormatException>(() => SignatureVerifier.DecodeBase64Url("AAAAA"));
     }
-
 }
