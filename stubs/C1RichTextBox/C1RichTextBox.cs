@@ -39,6 +39,8 @@ namespace C1.Xaml.RichTextBox
             public C1TextAlignment[] Paragraphs;
         }
 
+        internal const double DefaultFontSize = 14;
+
         private string _text;
         private C1TextRange _selection;
 
@@ -64,7 +66,7 @@ namespace C1.Xaml.RichTextBox
             set
             {
                 _text = value ?? string.Empty;
-                var plain = new CharFormat { Weight = FontWeights.Normal, Style = FontStyle.Normal, Size = 14, Decorations = new C1TextDecoration[0] };
+                var plain = new CharFormat { Weight = FontWeights.Normal, Style = FontStyle.Normal, Size = DefaultFontSize, Decorations = new C1TextDecoration[0] };
                 Document = new State
                 {
                     Chars = Enumerable.Repeat(plain, _text.Length).ToArray(),
@@ -200,19 +202,19 @@ namespace C1.Xaml.RichTextBox.Documents
 
         public FontWeight? FontWeight
         {
-            get { return Shared(c => (FontWeight?)c.Weight); }
+            get { return Shared(Chars.Select(i => (FontWeight?)_box.Document.Chars[i].Weight)); }
             set { EditChars((ref C1RichTextBox.CharFormat c) => c.Weight = value.Value); }
         }
 
         public FontStyle? FontStyle
         {
-            get { return Shared(c => (FontStyle?)c.Style); }
+            get { return Shared(Chars.Select(i => (FontStyle?)_box.Document.Chars[i].Style)); }
             set { EditChars((ref C1RichTextBox.CharFormat c) => c.Style = value.Value); }
         }
 
         public double FontSize
         {
-            get { return Chars.Select(i => _box.Document.Chars[i].Size).DefaultIfEmpty(14).First(); }
+            get { return Chars.Select(i => _box.Document.Chars[i].Size).DefaultIfEmpty(C1RichTextBox.DefaultFontSize).First(); }
             set { EditChars((ref C1RichTextBox.CharFormat c) => c.Size = value); }
         }
 
@@ -237,11 +239,7 @@ namespace C1.Xaml.RichTextBox.Documents
 
         public C1TextAlignment? TextAlignment
         {
-            get
-            {
-                var all = Paragraphs.Select(p => _box.Document.Paragraphs[p]).Distinct().ToList();
-                return all.Count == 1 ? all[0] : (C1TextAlignment?)null;
-            }
+            get { return Shared(Paragraphs.Select(p => (C1TextAlignment?)_box.Document.Paragraphs[p])); }
             set { _box.Edit(state => { foreach (var p in Paragraphs) state.Paragraphs[p] = value.Value; }); }
         }
 
@@ -267,10 +265,10 @@ namespace C1.Xaml.RichTextBox.Documents
             _box.Edit(state => { foreach (var i in Chars) edit(ref state.Chars[i]); });
         }
 
-        // The value that every character of the range shares, or null where it is mixed.
-        private T? Shared<T>(Func<C1RichTextBox.CharFormat, T?> pick) where T : struct
+        // The value that every character or paragraph of the range shares, or null where it is mixed.
+        private static T? Shared<T>(IEnumerable<T?> values) where T : struct
         {
-            var all = Chars.Select(i => pick(_box.Document.Chars[i])).Distinct().ToList();
+            var all = values.Distinct().ToList();
             return all.Count == 1 ? all[0] : null;
         }
     }
