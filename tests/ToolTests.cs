@@ -70,6 +70,12 @@ public class ToolTests
         Press(underline);
         Assert.False(underline.IsChecked);
         Assert.Equal(C1TextDecorations.Strikethrough.Single(), _box.Selection.TextDecorations.Single());
+
+        // Underline applied where it is already present keeps the other decorations.
+        Press(underline);
+        underline.IsChecked = false;
+        Press(underline);
+        Assert.Equal(2, _box.Selection.TextDecorations.Count);
     }
 
     [Fact]
@@ -122,6 +128,9 @@ public class ToolTests
         Assert.False(undo.IsEnabled);
         Assert.False(redo.IsEnabled);
 
+        // A box cleared and then set again is followed as before.
+        undo.RichTextBox = null;
+        undo.RichTextBox = _box;
         Press(new C1BoldTool { RichTextBox = _box });
         Assert.True(undo.IsEnabled);
 

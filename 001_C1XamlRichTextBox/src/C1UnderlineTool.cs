@@ -33,8 +33,8 @@ namespace C1.Xaml.RichTextBox
             }
             else
             {
-                // Adds underline only if it is absent. If it is already present, decorations stays
-                // empty and that empty collection is assigned.
+                // Adds underline only if it is absent. If it is already present, the range keeps
+                // its decorations.
                 if (range.TextDecorations == null)
                     decorations.Add(value[0]);
                 else if (!range.TextDecorations.Contains(value[0]))
@@ -45,6 +45,8 @@ namespace C1.Xaml.RichTextBox
                     }
                     decorations.Add(value[0]);
                 }
+                else
+                    decorations = range.TextDecorations;
             }
             range.TextDecorations = decorations;
         }

@@ -18,10 +18,11 @@ namespace C1.Xaml.RichTextBox
         {
             if (this.RichTextBox == null)
             {
-                // With the box cleared, the history handler is detached so the old history stops
-                // driving this button.
+                // With the box cleared, the history handler is detached and forgotten, so the old
+                // history stops driving this button and a box set again is watched anew.
                 if (_documentHistory != null)
                     _documentHistory.HistoryChanged -= OnHistoryChanged;
+                _documentHistory = null;
                 return;
             }
 
