@@ -53,6 +53,17 @@ public class InflateTests
         }
     }
 
+    // Hands out one byte per Read, as a network stream may.
+    private class TrickleStream : MemoryStream
+    {
+        public TrickleStream(byte[] bytes) : base(bytes) { }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return base.Read(buffer, offset, Math.Min(count, 1));
+        }
+    }
+
     private static string Inflated(Stream input)
     {
         var output = new MemoryStream();
@@ -78,6 +89,9 @@ public class InflateTests
     public void StoredAndFixedBlocks()
     {
         Assert.Equal("stored", Inflated(StoredBlock(new BitWriter(), true, "stored").ToStream()));
+        byte[] stored = ((MemoryStream)StoredBlock(new BitWriter(), true, "stored").ToStream()).ToArray();
+        Assert.Equal("stored", Inflated(new TrickleStream(stored)));
+        Assert.Throws<EndOfStreamException>(() => Inflated(new MemoryStream(stored, 0, stored.Length - 2)));
         Assert.Equal("abcabc", Inflated(FixedBlock(2).ToStream()));
         // distance code 3 is 4 bytes back, before the first byte written
         Assert.Throws<InvalidDataException>(() => Inflated(FixedBlock(3).ToStream()));

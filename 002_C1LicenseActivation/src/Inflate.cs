@@ -109,6 +109,8 @@ internal sealed class Inflate
                 _tree = InflateTables.BuildTree(literalCodes, distanceCodes);
                 _endOfBlock = false;
             }
+            else
+                _endOfBlock = true;
             // An unknown type still returns true; ReadBlockData then yields 0 and the next header
             // is read.
             return true;
@@ -358,10 +360,17 @@ internal sealed class Inflate
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            // A single Stream.Read may return fewer bytes than asked; the shortfall is not retried
-            // here.
-            int read = _stream.Read(buffer, offset, count);
-            BitPosition += read << 3;
+            // A single Stream.Read may return fewer bytes than asked, so it is repeated until all
+            // have come; a stream that ends first throws instead of leaving stale bytes.
+            while (count > 0)
+            {
+                int read = _stream.Read(buffer, offset, count);
+                if (read <= 0)
+                    throw new EndOfStreamException();
+                BitPosition += read << 3;
+                offset += read;
+                count -= read;
+            }
         }
     }
 

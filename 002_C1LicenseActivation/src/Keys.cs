@@ -616,19 +616,20 @@ internal static class DiagnosticsReport
     {
         // The target folder must already exist. The file name is formatted from the current local
         // time.
-        var writer = File.CreateText(Path.Combine(BaseDirectory, StringResolver.LookupString(53759), StringResolver.LookupString(53638), string.Format(StringResolver.LookupString(53647), DateTime.Now)));
-        writer.WriteLine(string.Format(StringResolver.LookupString(53665), productKey.ProductName, productKey.ProductVersion, productKey.ProductId));
-        writer.WriteLine(string.Format(StringResolver.LookupString(53691), GetAssemblyName(Assembly.GetEntryAssembly())));
-        // The calling assembly depends on which method calls WriteReport.
-        writer.WriteLine(string.Format(StringResolver.LookupString(53585), GetAssemblyName(Assembly.GetCallingAssembly())));
-        writer.WriteLine(string.Format(StringResolver.LookupString(53615), GetAssemblyName(Assembly.GetExecutingAssembly())));
-        writer.WriteLine(new string('-', 80));
-        // Every assembly loaded in the domain is listed, including dynamic ones.
-        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+        using (var writer = File.CreateText(Path.Combine(BaseDirectory, StringResolver.LookupString(53759), StringResolver.LookupString(53638), string.Format(StringResolver.LookupString(53647), DateTime.Now))))
         {
-            ExportAssemblyInfos(writer, assembly);
+            writer.WriteLine(string.Format(StringResolver.LookupString(53665), productKey.ProductName, productKey.ProductVersion, productKey.ProductId));
+            writer.WriteLine(string.Format(StringResolver.LookupString(53691), GetAssemblyName(Assembly.GetEntryAssembly())));
+            // The calling assembly depends on which method calls WriteReport.
+            writer.WriteLine(string.Format(StringResolver.LookupString(53585), GetAssemblyName(Assembly.GetCallingAssembly())));
+            writer.WriteLine(string.Format(StringResolver.LookupString(53615), GetAssemblyName(Assembly.GetExecutingAssembly())));
+            writer.WriteLine(new string('-', 80));
+            // Every assembly loaded in the domain is listed, including dynamic ones.
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                ExportAssemblyInfos(writer, assembly);
+            }
         }
-        writer.Close();
     }
 
     /// <summary>

@@ -62,9 +62,10 @@ static class ElevatedLauncher
 		catch 
 		{
 			// Process wasn't started
+			Environment.ExitCode = (int)ApplicationExitCode.Cancel;
 		}
 		
-		// If Start threw, the exit code is left unchanged.
+		// If Start threw, for example because the elevation was declined, the exit code is Cancel.
 		return Environment.ExitCode;
 	}
 

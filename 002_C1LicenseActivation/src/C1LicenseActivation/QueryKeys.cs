@@ -187,8 +187,8 @@ namespace C1LicenseActivation {
                 if (text != null) {
                     Font font = keysList.Font;
                     String[] parts = text.Split(';');
-                    using (Brush textBrush = new SolidBrush(e.ForeColor)) {
-                        StringFormat sf = new StringFormat();
+                    using (Brush textBrush = new SolidBrush(e.ForeColor))
+                    using (StringFormat sf = new StringFormat()) {
                         sf.LineAlignment = StringAlignment.Center;
 
                         e.DrawBackground();
