@@ -88,8 +88,8 @@ public class InflateTests
     [Fact]
     public void StoredAndFixedBlocks()
     {
-        Assert.Equal("stored", Inflated(StoredBlock(new BitWriter(), true, "stored").ToStream()));
         byte[] stored = ((MemoryStream)StoredBlock(new BitWriter(), true, "stored").ToStream()).ToArray();
+        Assert.Equal("stored", Inflated(new MemoryStream(stored)));
         Assert.Equal("stored", Inflated(new TrickleStream(stored)));
         Assert.Throws<EndOfStreamException>(() => Inflated(new MemoryStream(stored, 0, stored.Length - 2)));
         Assert.Equal("abcabc", Inflated(FixedBlock(2).ToStream()));
