@@ -39,40 +39,40 @@ namespace C1.Xaml.RichTextBox
                 // Update runs before the new handlers are attached. For Undo and Redo it also
                 // moves the history subscription.
                 if (a.NewValue != null)
-                    ((IUpdateableTool)d).Update();
+                    t.Update();
 
                 var oldRtb = a.OldValue as C1RichTextBox;
                 if (oldRtb != null)
                 {
                     // Each old handler is removed and then cleared, so a later change does not
                     // remove it twice.
-                    var cc1 = d.GetValue(TextChangedHandlerProperty) as EventHandler<C1.Xaml.RichTextBox.Documents.C1TextChangedEventArgs>;
-                    if (cc1 != null)
+                    var textChangedHandler = d.GetValue(TextChangedHandlerProperty) as EventHandler<C1.Xaml.RichTextBox.Documents.C1TextChangedEventArgs>;
+                    if (textChangedHandler != null)
                     {
-                        oldRtb.TextChanged -= cc1;
+                        oldRtb.TextChanged -= textChangedHandler;
 
                         d.ClearValue(TextChangedHandlerProperty);
                     }
 
-                    var cc2 = d.GetValue(SelectionChangedHandlerProperty) as EventHandler;
-                    if (cc2 != null)
+                    var selectionChangedHandler = d.GetValue(SelectionChangedHandlerProperty) as EventHandler;
+                    if (selectionChangedHandler != null)
                     {
-                        oldRtb.SelectionChanged -= cc2;
+                        oldRtb.SelectionChanged -= selectionChangedHandler;
 
                         d.ClearValue(SelectionChangedHandlerProperty);
                     }
 
-                    var cc3 = d.GetValue(DocumentChangedHandlerProperty) as EventHandler;
-                    if (cc3 != null)
+                    var documentChangedHandler = d.GetValue(DocumentChangedHandlerProperty) as EventHandler;
+                    if (documentChangedHandler != null)
                     {
-                        oldRtb.DocumentChanged -= cc3;
+                        oldRtb.DocumentChanged -= documentChangedHandler;
 
                         d.ClearValue(DocumentChangedHandlerProperty);
                     }
-                    var cc4 = d.GetValue(ViewModeChangedHandlerProperty) as EventHandler<C1.Xaml.PropertyChangedEventArgs<TextViewMode>>;
-                    if (cc4 != null)
+                    var viewModeChangedHandler = d.GetValue(ViewModeChangedHandlerProperty) as EventHandler<C1.Xaml.PropertyChangedEventArgs<TextViewMode>>;
+                    if (viewModeChangedHandler != null)
                     {
-                        oldRtb.ViewModeChanged -= cc4;
+                        oldRtb.ViewModeChanged -= viewModeChangedHandler;
 
                         d.ClearValue(ViewModeChangedHandlerProperty);
                     }
@@ -87,33 +87,33 @@ namespace C1.Xaml.RichTextBox
                 {
                     // All four events just call Update. Each lambda captures t, so the old box
                     // would keep the tool alive until the handler is removed.
-                    EventHandler<C1.Xaml.RichTextBox.Documents.C1TextChangedEventArgs> cc1 = (s, e) =>
+                    EventHandler<C1.Xaml.RichTextBox.Documents.C1TextChangedEventArgs> textChangedHandler = (s, e) =>
                     {
                         t.Update();
                     };
-                    newRtb.TextChanged += cc1;
-                    d.SetValue(TextChangedHandlerProperty, cc1);
+                    newRtb.TextChanged += textChangedHandler;
+                    d.SetValue(TextChangedHandlerProperty, textChangedHandler);
 
-                    EventHandler cc2 = (s, e) =>
+                    EventHandler selectionChangedHandler = (s, e) =>
                     {
                         t.Update();
                     };
-                    newRtb.SelectionChanged += cc2;
-                    d.SetValue(SelectionChangedHandlerProperty, cc2);
+                    newRtb.SelectionChanged += selectionChangedHandler;
+                    d.SetValue(SelectionChangedHandlerProperty, selectionChangedHandler);
 
-                    EventHandler cc3 = (s, e) =>
+                    EventHandler documentChangedHandler = (s, e) =>
                     {
                         t.Update();
                     };
-                    newRtb.DocumentChanged += cc3;
-                    d.SetValue(DocumentChangedHandlerProperty, cc3);
+                    newRtb.DocumentChanged += documentChangedHandler;
+                    d.SetValue(DocumentChangedHandlerProperty, documentChangedHandler);
 
-                    EventHandler<C1.Xaml.PropertyChangedEventArgs<TextViewMode>> cc4 = (s, e) =>
+                    EventHandler<C1.Xaml.PropertyChangedEventArgs<TextViewMode>> viewModeChangedHandler = (s, e) =>
                     {
                         t.Update();
                     };
-                    newRtb.ViewModeChanged += cc4;
-                    d.SetValue(ViewModeChangedHandlerProperty, cc4);
+                    newRtb.ViewModeChanged += viewModeChangedHandler;
+                    d.SetValue(ViewModeChangedHandlerProperty, viewModeChangedHandler);
                 }
             }
         }
