@@ -12,10 +12,10 @@ static class ElevatedLauncher
 	[STAThread]
 	static int Main()
 	{
-		var rc = Environment.CommandLine;
+		var commandLine = Environment.CommandLine;
 		// Run the window in this process when the command line contains the marker string or the
 		// process already has administrator rights; otherwise relaunch elevated.
-		if (rc.IndexOf(StringResolver.LookupString(39965), StringComparison.OrdinalIgnoreCase) > -1 || ElevatedLauncher.IsAdministrator())
+		if (commandLine.IndexOf(StringResolver.LookupString(39965), StringComparison.OrdinalIgnoreCase) > -1 || ElevatedLauncher.IsAdministrator())
 		{
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
@@ -38,8 +38,8 @@ static class ElevatedLauncher
 		}
 		// clean up the extra things about UAC from the StartInfo call..
 
-		rc = rc.Replace(Environment.GetCommandLineArgs()[0], "").Replace(StringResolver.LookupString(39973), "").Trim();
-		var psi = new ProcessStartInfo(Application.ExecutablePath, rc);
+		commandLine = commandLine.Replace(Environment.GetCommandLineArgs()[0], "").Replace(StringResolver.LookupString(39973), "").Trim();
+		var psi = new ProcessStartInfo(Application.ExecutablePath, commandLine);
 
 		// The Verb below is only used when ShellExecute is on.
 		psi.UseShellExecute = true;
