@@ -611,14 +611,14 @@ internal static class DiagnosticsReport
     /// <summary>
     /// Export diagnosis file.
     /// </summary>
-    /// <param name="productKey">The <see cref="ProductInfo" />.</param>
-    public static void WriteReport(ProductInfo productKey)
+    /// <param name="product">The <see cref="ProductInfo" />.</param>
+    public static void WriteReport(ProductInfo product)
     {
         // The target folder must already exist. The file name is formatted from the current local
         // time.
         using (var writer = File.CreateText(Path.Combine(BaseDirectory, StringResolver.LookupString(53759), StringResolver.LookupString(53638), string.Format(StringResolver.LookupString(53647), DateTime.Now))))
         {
-            writer.WriteLine(string.Format(StringResolver.LookupString(53665), productKey.ProductName, productKey.ProductVersion, productKey.ProductId));
+            writer.WriteLine(string.Format(StringResolver.LookupString(53665), product.ProductName, product.ProductVersion, product.ProductId));
             writer.WriteLine(string.Format(StringResolver.LookupString(53691), GetAssemblyName(Assembly.GetEntryAssembly())));
             // The calling assembly depends on which method calls WriteReport.
             writer.WriteLine(string.Format(StringResolver.LookupString(53585), GetAssemblyName(Assembly.GetCallingAssembly())));
