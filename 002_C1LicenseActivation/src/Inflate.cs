@@ -143,7 +143,7 @@ internal sealed class Inflate
                     _endOfBlock = symbol == EndOfBlockSymbol;
                     if (_endOfBlock)
                         break;
-                    if (symbol < 256)
+                    if (symbol < EndOfBlockSymbol)
                     {
                         buffer[offset++] = (byte)symbol;
                         _window.WriteByte((byte)symbol);
@@ -232,8 +232,7 @@ internal sealed class Inflate
             int extraBits = InflateTables.DistanceExtraBits[code];
             if (extraBits <= 0)
                 return baseDistance;
-            int extra = reader.ReadBits(extraBits);
-            return baseDistance + extra;
+            return baseDistance + reader.ReadBits(extraBits);
         }
 
         private void ReadDynamicTrees(BitReader reader, out HuffmanCode[] literalCodes, out HuffmanCode[] distanceCodes)
