@@ -64,9 +64,9 @@ namespace C1LicenseActivation {
 			// Check machine keys
 			string[] machineKeys = null;
 			if (withGCData) {
-				Activation reader = new Activation();
-				reader.LoadInstalledKeys();
-				machineKeys = reader.GetKeyNames();
+				Activation activation = new Activation();
+				activation.LoadInstalledKeys();
+				machineKeys = activation.GetKeyNames();
 			}
 			string[] keys = null;
 
